@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
-using UnityEngine;
-using UnityEngine.UI;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using BepInEx;
-using HarmonyLib;
 
 namespace ChineseToEnglishModTranslator {
   public sealed class TranslationCatalog {
