@@ -141,20 +141,19 @@ namespace ChineseToEnglishModTranslator
 						else english = entry.English;
 						// Round-trips through the catalog parser so merged entries are normalised
 						// exactly like bundled ones.
-						var tabSeparatedEntry = Escape(source) + "\t" + english + "\n";
-						var parsed = TranslationCatalog.ReadMappings(new StringReader(tabSeparatedEntry), null, warn);
-						string readEnglishMappingValue;
-						if(parsed.TryGetValue(source, out readEnglishMappingValue) && !ambiguous.Contains(source))
+						var parsed = TranslationCatalog.ReadMappings(new StringReader(Escape(source) + "\t" + english + "\n"), null, warn);
+						string parsedEnglish;
+						if(parsed.TryGetValue(source, out parsedEnglish) && !ambiguous.Contains(source))
 						{
-							string existingEnglishMappingValue;
+							string existing;
 							// Two different translations for the same source make it ambiguous; it
 							// is dropped and stays blocked for later plugins.
-							if(merged.TryGetValue(source, out existingEnglishMappingValue) && existingEnglishMappingValue != readEnglishMappingValue)
+							if(merged.TryGetValue(source, out existing) && existing != parsedEnglish)
 							{
 								merged.Remove(source);
 								ambiguous.Add(source);
 							}
-							else merged[source] = readEnglishMappingValue;
+							else merged[source] = parsedEnglish;
 						}
 					}
 				}
